@@ -1,0 +1,471 @@
+#nullable disable
+using System;
+using System.Collections;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+using System.Security;
+using System.Threading;
+using System.Windows.Threading;
+using Localization;
+using SynoLio;
+
+internal partial class Module1
+{   [FixedAddressValueType] internal static Progress.State CurrentProgressState;
+    [FixedAddressValueType] internal static bool ShutdownPending;
+    [FixedAddressValueType] internal static Progress.State WorkerProgressState;
+    [FixedAddressValueType] internal static Progress.State ExitProgressState;
+    [FixedAddressValueType] internal static int ExitGuard;
+    [FixedAddressValueType] internal static int ExitHookRegistered;
+    [FixedAddressValueType] internal static Progress.State ShutdownProgressState;
+    [FixedAddressValueType] internal static UInt64 __exit_list_size_app_domain;
+    [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitend_app_domain;
+    [FixedAddressValueType] internal static OpaqueLongBlock ModuleContext;
+
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* AllocateMemory(UInt64 p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* LocalFree(void* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern uint GetCurrentProcessId();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern int __CxxQueryExceptionSize();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxDetectRethrow(void* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int CloseHandle(void* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int wcscpy_s(char* p0, UInt64 p1, char* p2);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
+    public static extern void _com_issue_error(int p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void delete(void* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* memset(void* p0, int p1, UInt64 p2);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe Int32 GetVersionExW(_OSVERSIONINFOW* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* OpenProcess(UInt32 p0, Int32 p1, UInt32 p2);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe HWND__* GetDesktopWindow();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern uint GetTickCount();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe Int32 CoGetObject(char* p0, tagBIND_OPTS* p1, _GUID* p2, void** p3);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe Int32 GetTokenInformation(void* p0, _TOKEN_INFORMATION_CLASS p1, void* p2, UInt32 p3, UInt32* p4);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe Int32 OpenProcessToken(void* p0, uint p1, void** p2);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* memcpy(void* p0, void* p1, UInt64 p2);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern void Sleep(UInt32 p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void SysFreeString(char* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* LocalAlloc(UInt32 p0, UInt64 p1);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int lstrlenW(char* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint FormatMessageW(UInt32 p0, void* p1, UInt32 p2, UInt32 p3, char* p4, UInt32 p5, sbyte** p6);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void _com_issue_errorex(Int32 p0, IUnknown* p1, _GUID* p2);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe char* SysAllocString(char* p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _getFiberPtrId();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern void _amsg_exit(int p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
+    public static extern void __security_init_cookie();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern void _cexit();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern void terminate();
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _encode_pointer(void* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _decode_pointer(void* p0);
+    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _encoded_null();
+
+    /// <summary>
+    /// A null pointer is accepted and ignored.
+    /// </summary>
+    internal static unsafe void DeleteTData(_t_data* pData)
+    {   if (pData != null)
+        {   delete((void*)pData);
+        }
+    }
+
+    internal static unsafe void CloseAutoHandle(SimpleAutoHANDLE* p)
+    {   UInt64 s=(UInt64)(*(long*)p);
+        if (s != 0ul)
+        {   Library.CloseHandle(s);
+        }
+    }
+
+    internal static unsafe int GuiCallbackFunc(void* pContext, UInt32 dwMessage)
+    {   IntPtr gf=new IntPtr(pContext);
+        GCHandle gg=GCHandle.FromIntPtr(gf);
+        Parameters p=(Parameters)gg.Target;
+        CallbackData t=null;
+        DispatcherOperation w=null;
+        Int32 x=0;
+        using (msclr.@lock q=new msclr.@lock(p))
+        {   if (p.mbCancelReq)
+            {   p.mbCancelReq = false;
+                return 0;
+            }
+            // If CallbackData construction or storing fails, t stays null, and the interface
+            // delegate is invoked with a null argument.
+            try
+            {   t=new CallbackData(dwMessage, p);
+                t.StoreCallbackData(); // Store Callback Data
+            }
+            catch (Exception)
+            {   // Ignore any exceptions that occur here; we'll just have to work without
+            }
+            // The throttle keeps progress messages at least 600 ms apart. Masking with
+            // Int32.MaxValue keeps tick values non-negative. If the tick count wraps, x goes
+            // negative, the uint cast makes it huge, and no sleep happens. Example: last feedback
+            // 10000, now 10250, so x = 250 and the thread sleeps 350 ms.
+            if ((dwMessage != 1000u)&&(p.mnLastFeedback != 0))
+            {   x = ((Environment.TickCount & Int32.MaxValue) - p.mnLastFeedback);
+                if ((uint)x <= 599u)
+                {   Thread.Sleep((600 - x));
+                }
+            }
+            w = p._dispatch.BeginInvoke(DispatcherPriority.Normal, p._delegate, (object)t);
+            // Message 32 returns early when no message has been recorded yet. That skips both the
+            // feedback timestamp and the mdwLastMsg update, so mdwLastMsg stays 0. The dispatch
+            // has already been queued by then.
+            if (dwMessage == 32u)
+            {   if (p.mdwLastMsg == 0u)
+                {   return 1;
+                }
+                p.mnLastFeedback = (Environment.TickCount & Int32.MaxValue);
+            }
+            else if (dwMessage != 1000u && dwMessage != 1105u && dwMessage != 21u
+                     && dwMessage != 22u && dwMessage != 1100u && dwMessage != 1101u)
+            {   p.mnLastFeedback = (Environment.TickCount & Int32.MaxValue);
+            }
+            p.mdwLastMsg = dwMessage;
+            // Message 1004 blocks the engine thread until the interface has handled the callback,
+            // and the lock on p is still held while it waits. The dispatched delegate must
+            // therefore never lock p, or both threads deadlock.
+            if (dwMessage == 1004u)
+            {   w.Wait();
+            }
+        }
+        return 1;
+    }
+
+    internal static unsafe void ReleaseSettingsHandle(SettingsWorkerHandle* p)
+    {   ReleaseInterface(p);
+    }
+
+    /// <summary>
+    /// Releases any held reference and clears the slot, returning its address so it can be filled
+    /// as an out parameter without leaking the previous interface.
+    /// </summary>
+    internal static unsafe SettingsWorkerLib.ISettingsWorker** DetachSettingsWorker(SettingsWorkerHandle* p)
+    {   ReleaseInterface(p);
+        *(long*)p = 0L;
+        return (SettingsWorkerLib.ISettingsWorker**)p;
+    }
+
+    /// <summary>
+    /// Returns the value of the first entry whose type matches, so duplicates after it are ignored.
+    /// With no match, or an empty list, error code 14 is raised; the null return is reached only if
+    /// RaiseErrorCode returns.
+    /// </summary>
+    internal static object FindInfo(ArrayList info, VTOtpImportInfoType type)
+    {   IEnumerator u=null;
+        OtpImportData w=null;
+        u=info.GetEnumerator();
+        try
+        {   while (u.MoveNext())
+            {   w=(OtpImportData)u.Current;
+                if (w.mType==type)
+                {   return w.mValue;
+                }
+            }
+        }
+        finally
+        {   IDisposable d=u as IDisposable;
+            if (d != null)
+            {   d.Dispose();
+            }
+        }
+        RaiseErrorCode(14u);
+        return null;
+    }
+
+    internal static unsafe uint FormatMessage(UInt32 dwFlags, void* lpSource, UInt32 dwMessageId, UInt32 dwLanguageId, char* lpBuffer, UInt32 nSize, sbyte** Arguments)
+    {   return FormatMessageW(dwFlags, lpSource, dwMessageId, dwLanguageId, lpBuffer, nSize, Arguments);
+    }
+
+    /// <summary>
+    /// The 24-byte block is freed only if InitBstrData throws. If the allocation itself fails, the
+    /// handle is set to null before E_OUTOFMEMORY is raised, so the caller never keeps a dangling
+    /// pointer.
+    /// </summary>
+    internal static unsafe BstrHandle* CreateBstr(BstrHandle* p, char* s)
+    {   BstrHandle.Data_t* t;
+        BstrHandle.Data_t* a=(BstrHandle.Data_t*)AllocateMemory(24ul);
+        bool done=false;
+        try
+        {   if (a != null)
+            {   t=InitBstrData(a, s); // Initialize data...
+            }
+            else
+            {   t=null;
+            }
+            done=true;
+        }
+        finally
+        {   if (!done)
+            {   delete((void*)a);
+            }
+        }
+        *(BstrHandle.Data_t**)p=t;
+        // t is stored into the handle before this check, so the handle is null whenever the error
+        // is raised.
+        if (t==null)
+        {   _com_issue_error((-2147024882));
+        }
+        return p;
+    }
+
+    internal static unsafe void ReleaseBstr(BstrHandle* p)
+    {   FreeBstr(p);
+    }
+
+    internal static unsafe void FreeBstr(BstrHandle* p)
+    {   UInt64 s=(UInt64)(*(long*)p);
+        // Zeroing after release makes repeated calls, including via ReleaseBstr, harmless on an
+        // empty handle.
+        if (s != 0ul)
+        {   ReleaseBstrReference(s);
+            *(long*)p=0L;
+        }
+    }
+
+    internal static UInt16 HresultToErrorCode(int hr)
+    {   int p=0;
+        // Maps HRESULTs 0x80040200 through 0x8004FFFF to codes 0 through 65023. Everything else
+        // becomes 0. Example: 0x80040201 gives 1. A mapped 0 therefore cannot be told apart from
+        // an out-of-range value.
+        if (((UInt32)(hr+2147220992)<=65023u))
+        {   p=(UInt16)(hr+2147220992);
+        }
+        else
+        {   p=0;
+        }
+        return (UInt16)p;
+    }
+
+    internal static unsafe void* ReleaseBstrData(BstrHandle.Data_t* p, UInt32 s)
+    {   ClearBstrData(p);
+        // Bit 1 of s requests that the block itself be deleted as well as cleared. The returned
+        // pointer is dangling in that case.
+        if ((s & 1u) != 0u)
+        {   delete((void*)p);
+        }
+        return (void*)p;
+    }
+
+    internal static unsafe SettingsWorkerHandle* AttachSettingsWorker(SettingsWorkerHandle* p, SettingsWorkerLib.ISettingsWorker* pInterface)
+    {   *(SettingsWorkerLib.ISettingsWorker**)p=pInterface;
+        AddRefInterface(p);
+        return p;
+    }
+
+    internal static unsafe SettingsWorkerLib.ISettingsWorker* GetSettingsWorker(SettingsWorkerHandle* p)
+    {   if (*(SettingsWorkerLib.ISettingsWorker**)p==null)
+        {   _com_issue_error((-2147467261));
+        }
+        return *(SettingsWorkerLib.ISettingsWorker**)p;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsNativeRuntimeUnloading()
+    {   if (__native_dllmain_reason == uint.MaxValue)
+        {   return true;
+        }
+        if (__native_vcclrit_reason != uint.MaxValue)
+        {   return true;
+        }
+        return __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
+    }
+
+    internal static unsafe int KeepCookieAlive(void* cookie)
+    {   GC.KeepAlive((object)int.MaxValue);
+        return 0;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsNativeExitPending()
+    {   if ((IsDefaultDomain() && !ExitCallbackRegistered)||(IsNativeInitialized() && !ManagedModuleLoaded && (int)__native_startup_state == 0))
+        {   return true;
+        }
+        else
+        {   return false;
+        }
+    }
+
+    internal static void ResetExitEnabled()
+    {   ExitHookRegistered=0;
+    }
+
+    internal static void ResetExitGuard()
+    {   ExitGuard=0;
+    }
+
+    internal static void ClearShutdownPending()
+    {   ShutdownPending=false;
+    }
+
+    internal static void ResetCurrentProgressState()
+    {   CurrentProgressState=(Progress.State)0;
+    }
+
+    internal static void ResetExitProgressState()
+    {   ExitProgressState=(Progress.State)0;
+    }
+
+    internal static void ResetShutdownProgressState()
+    {   ShutdownProgressState=(Progress.State)0;
+    }
+
+    internal static void ResetWorkerProgressState()
+    {   WorkerProgressState=(Progress.State)0;
+    }
+
+    internal static void InvokeAppExitCallback()
+    {   _app_exit_callback();
+    }
+
+    internal static unsafe int OnNativeExit(void* cookie)
+    {   _exit_callback();
+        ExitCallbackRegistered=false;
+        if (CrtInitialized)
+        {   _cexit();
+            __native_startup_state=(__enative_startup_state)0;
+            CrtInitialized=false;
+        }
+        // Cleared last so that code running during the steps above still sees the module as
+        // loaded.
+        ManagedModuleLoaded=false; // Managed is unloaded.
+        return 0;
+    }
+
+    [PrePrepareMethod]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static void OnAppDomainUnload(object source, EventArgs arguments)
+    {   if (ExitHookRegistered != 0)
+        {   if (Interlocked.Exchange(ref ExitGuard, 1) == 0)
+            {   bool p=(Interlocked.Decrement(ref ModuleRefCount) == 0);
+                _app_exit_callback();
+                if (p)
+                {   FinalizeModuleUnload();
+                }
+            }
+        }
+    }
+
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [DebuggerStepThrough]
+    internal static unsafe void ReleaseFailedLoad(LanguageSupport* p, Exception innerException)
+    {   try
+        {   // Check whether this was the last thing to unload BEFORE calling app_exit_callback().
+            // The count is decremented before the callback so that only the unload that brings it
+            // to zero runs FinalizeModuleUnload.
+            bool p2=(Interlocked.Decrement(ref ModuleRefCount) == 0);
+            InvokeAppExitCallback();
+            if (p2)
+            {   FinalizeModuleUnload();
+            }
+        }
+        catch (Exception e2)
+        {   ChainExceptions(innerException, e2);
+        }
+        catch
+        {   ChainExceptions(innerException, null);
+        }
+    }
+
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static unsafe void LoadNativeModule(LanguageSupport* p)
+    {   bool flag=false;
+        RuntimeHelpers.PrepareConstrainedRegions();
+        // The error message is set before anything else, so a failure at any later point reports
+        // this text.
+        try
+        {   SetErrorMessage((ErrorMessageHandle*)p, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            // Incrementing inside a finally of an empty try means a thread abort cannot interrupt
+            // it. Because flag is set in the same block, it exactly tracks whether the count must
+            // be undone.
+            try
+            {
+            }
+            finally
+            {   Interlocked.Increment(ref ModuleRefCount);
+                flag=true;
+            }
+            InitializeModule(p);
+        }
+        catch (Exception e)
+        {   if (flag)
+            {   ReleaseFailedLoad(p, e);
+            }
+            ReportManagedError(GetErrorMessage((ErrorMessageHandle*)p), e);
+        }
+        catch
+        {   if (flag)
+            {   ReleaseFailedLoad(p, null);
+            }
+            ReportManagedError(GetErrorMessage((ErrorMessageHandle*)p), (Exception)null);
+        }
+    }
+
+    /// <summary>
+    /// Frees the GCHandle stored in the first word and zeroes it. A second call would free handle
+    /// 0, so this must run once per handle.
+    /// </summary>
+    internal static unsafe void FreeModuleHandle(LanguageSupport* p)
+    {   IntPtr intPtr=new IntPtr(*(long*)p);
+        GCHandle gCHandle=(GCHandle)intPtr;
+        gCHandle.Free();
+        *(long*)p=0L;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe ErrorMessageHandle* SetErrorMessage(ErrorMessageHandle* p, String t)
+    {   IntPtr intPtr=new IntPtr(*(long*)p);
+        GCHandle gCHandle=(GCHandle)intPtr;
+        gCHandle.Target=t;
+        return p;
+    }
+
+    internal static unsafe String GetErrorMessage(ErrorMessageHandle* p)
+    {   IntPtr intPtr=new IntPtr(*(long*)p);
+        GCHandle gCHandle=(GCHandle)intPtr;
+        return (String)gCHandle.Target;
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace SynoLio        
+{
+	public partial class Tutorial : IDisposable
+    {
+        public Exception mpLastTutorError = null;
+
+    	public GuiEventDelegate     mpGuiDelegate = null;
+        /// <summary>
+        /// Adding a tutorial handler starts the tutorial and removing one stops it, like
+        /// OnUserVerified in WaitForUser.
+        /// </summary>
+        public event GuiEventDelegate OnTutorGuiEvent
+        {
+            add
+            {
+                mpGuiDelegate = (GuiEventDelegate)GuiEventDelegate.Combine(mpGuiDelegate, value);
+
+                Start();
+            }
+            remove
+            {
+                Stop();
+
+                mpGuiDelegate = (GuiEventDelegate)GuiEventDelegate.Remove(mpGuiDelegate, value);
+            }
+        }
+
+        public void raise_OnTutorGuiEvent(CallbackData pCallbackData)
+        {
+            if (mpGuiDelegate != null)
+            {
+                mpGuiDelegate(pCallbackData);
+            }
+        }
+
+
+        Thread                      mThread = null;
+        static Thread               mStopThread = null;
+        uint                        mTutorHandle = 0;
+        AutoResetEvent              mStartSyncEvent;
+
+        public Tutorial()
+        {
+            mpLastTutorError = null;
+            mTutorHandle = 0;
+            mStartSyncEvent = new AutoResetEvent(false);
+        }
+
+        void DestroyManaged()
+        {
+            Terminate();
+        }
+
+        /// <summary>
+        /// Runs on its own thread so the caller is not blocked while the tutorial stops and its
+        /// thread is joined.
+        /// </summary>
+        unsafe public static void StopRunning(object obj)
+        {
+            Parameters parameters = (Parameters)obj;
+            GCHandle gch = GCHandle.Alloc(parameters);
+
+            Tutorial pThis = (Tutorial)parameters._object;
+            // The handle is zeroed before the native stop so a concurrent Stop call does not start
+            // a second stop thread.
+            pThis.mTutorHandle = 0;
+            Library.VTLoStopTutorial((uint)parameters.mOperationHandle);
+            pThis.mThread.Join();
+            mStopThread = null;
+            gch.Free();
+        }
+
+
+        void DestroyUnmanaged()
+        {
+            Terminate();
+        }
+
+        /// <summary>
+        /// Does nothing when no tutorial handle is held. The stop thread is held in a static field,
+        /// so one shared reference covers all instances.
+        /// </summary>
+        unsafe void Stop()
+        {
+            if (mTutorHandle != 0)
+            {
+                Parameters parameters = new Parameters();
+                parameters._dispatch = Dispatcher.CurrentDispatcher;
+                parameters._delegate = null;
+                parameters._object = this;
+
+                parameters.mOperationHandle = mTutorHandle;
+                mStopThread = new Thread(new ParameterizedThreadStart(Tutorial.StopRunning));
+                mStopThread.Start(parameters);
+            }
+        }
+
+        void Terminate()
+        {
+            Stop();
+            if (mThread != null)
+            {
+                mThread = null;
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p_D)
+        {
+            if (p_D)
+            {
+                // Free your managed resources here
+                Terminate();
+            }
+            else
+            {
+                // Free your unmanaged resources here
+                DestroyUnmanaged();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);    // tell the garbage collector not to call the finalizer
+        }        
+	}
+}
