@@ -35,6 +35,12 @@ namespace SynoLio
         QlClr.BioFrame          mBioFrame = null;
 
 
+        public BioFrame()
+        {
+            mBioFrame = new QlClr.BioFrame();
+        }
+
+
         /// <summary>
         /// Both disposal paths end in the same VTTerminate call; a failure there is only written to
         /// debug output, never thrown.

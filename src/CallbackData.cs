@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
 using System.Collections;
@@ -48,6 +50,39 @@ namespace SynoLio
 				result = null;
 			}
 			return result;
+		}
+
+		/// <summary>
+		/// Fills _callbackData with what the native side holds for this message, keyed by the int
+		/// value of each CallbackDataType: a string, a uint or a byte[].
+		/// </summary>
+		internal unsafe void StoreCallbackData()
+		{
+			Hashtable data = new Hashtable();
+			foreach (CallbackDataType type in Enum.GetValues(typeof(CallbackDataType)))
+			{
+				_t_property* pProperty = null;
+				if (Library.VTLoGetCallbackData((uint)type, &pProperty) != 0 || pProperty == null)
+				{
+					continue;
+				}
+				if (pProperty->type == _t_property.PROPERTY_STRING)
+				{
+					data[(int)type] = new string((char*)pProperty->data);
+				}
+				else if (pProperty->type == _t_property.PROPERTY_BINARY)
+				{
+					byte[] bytes = new byte[pProperty->size];
+					Marshal.Copy((IntPtr)pProperty->data, bytes, 0, bytes.Length);
+					data[(int)type] = bytes;
+				}
+				else
+				{
+					data[(int)type] = pProperty->value;
+				}
+				Library.VTFreeProperty(pProperty);
+			}
+			this._callbackData = data;
 		}
 
 		public uint mdwMessage;

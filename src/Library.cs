@@ -183,7 +183,7 @@ namespace SynoLio
 
 		[DllImport("vtapip.dll")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		public unsafe static extern uint VTOtpGetModuleInfo(uint dwModule, VTOtpModuleInfoType dwInfoType, _t_property** ppInfo);
+		public unsafe static extern uint VTOtpGetModuleInfo(uint dwModule, OtpModuleInfoType dwInfoType, _t_property** ppInfo);
 
 		[DllImport("vtapip.dll")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
@@ -199,11 +199,11 @@ namespace SynoLio
 
 		[DllImport("vtapip.dll")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		public unsafe static extern uint VTOtpGetTokenInfo(uint dwToken, VTOtpTokenInfoType infoType, _t_property** ppInfo);
+		public unsafe static extern uint VTOtpGetTokenInfo(uint dwToken, OtpTokenInfoType infoType, _t_property** ppInfo);
 
 		[DllImport("vtapip.dll")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]
-		public unsafe static extern uint VTOtpSetTokenInfo(uint dwToken, VTOtpTokenInfoType infoType, _t_property* pInfo);
+		public unsafe static extern uint VTOtpSetTokenInfo(uint dwToken, OtpTokenInfoType infoType, _t_property* pInfo);
 
 		[DllImport("vtapip.dll")]
 		[MethodImpl(MethodImplOptions.ForwardRef)]

@@ -6,9 +6,9 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Security;
+using System.Security.Principal;
 using System.Threading;
 using System.Windows.Threading;
-using Localization;
 using SynoLio;
 
 internal partial class Module1
@@ -23,82 +23,92 @@ internal partial class Module1
     [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitbegin_app_domain;
     [FixedAddressValueType] internal static unsafe delegate*<void>* __onexitend_app_domain;
     [FixedAddressValueType] internal static OpaqueLongBlock ModuleContext;
+    [FixedAddressValueType] internal static int ModuleRefCount;
+    [FixedAddressValueType] internal static bool ExitCallbackRegistered;
+    [FixedAddressValueType] internal static bool ManagedModuleLoaded;
+    [FixedAddressValueType] internal static bool CrtInitialized;
+    [FixedAddressValueType] internal static __enative_startup_state __native_startup_state;
+    // uint.MaxValue while no reason is known.
+    [FixedAddressValueType] internal static uint __native_dllmain_reason=uint.MaxValue;
+    [FixedAddressValueType] internal static uint __native_vcclrit_reason=uint.MaxValue;
+    // The elevated settings worker, kept for the rest of the process once Elevate obtains it.
+    [FixedAddressValueType] internal static SettingsWorkerHandle ElevatedWorker;
 
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="malloc", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* AllocateMemory(UInt64 p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="LocalFree", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* LocalFree(void* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="GetCurrentProcessId", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern uint GetCurrentProcessId();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="__CxxQueryExceptionSize", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern int __CxxQueryExceptionSize();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="__CxxDetectRethrow", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int __CxxDetectRethrow(void* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="CloseHandle", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int CloseHandle(void* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="wcscpy_s", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int wcscpy_s(char* p0, UInt64 p1, char* p2);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="_CxxThrowException", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
     public static extern void _com_issue_error(int p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="__CxxUnregisterExceptionObject", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="free", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void delete(void* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="__CxxExceptionFilter", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="memset", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* memset(void* p0, int p1, UInt64 p2);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="GetVersionExW", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe Int32 GetVersionExW(_OSVERSIONINFOW* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="OpenProcess", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* OpenProcess(UInt32 p0, Int32 p1, UInt32 p2);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("user32.dll", EntryPoint="GetDesktopWindow", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe HWND__* GetDesktopWindow();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="__CxxRegisterExceptionObject", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="GetTickCount", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern uint GetTickCount();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("ole32.dll", EntryPoint="CoGetObject", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe Int32 CoGetObject(char* p0, tagBIND_OPTS* p1, _GUID* p2, void** p3);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("advapi32.dll", EntryPoint="GetTokenInformation", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe Int32 GetTokenInformation(void* p0, _TOKEN_INFORMATION_CLASS p1, void* p2, UInt32 p3, UInt32* p4);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("advapi32.dll", EntryPoint="OpenProcessToken", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe Int32 OpenProcessToken(void* p0, uint p1, void** p2);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="memcpy", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* memcpy(void* p0, void* p1, UInt64 p2);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="Sleep", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern void Sleep(UInt32 p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("oleaut32.dll", EntryPoint="SysFreeString", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void SysFreeString(char* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="LocalAlloc", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* LocalAlloc(UInt32 p0, UInt64 p1);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="lstrlenW", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int lstrlenW(char* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("kernel32.dll", EntryPoint="FormatMessageW", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe uint FormatMessageW(UInt32 p0, void* p1, UInt32 p2, UInt32 p3, char* p4, UInt32 p5, sbyte** p6);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void _com_issue_errorex(Int32 p0, IUnknown* p1, _GUID* p2);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("oleaut32.dll", EntryPoint="SysAllocString", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe char* SysAllocString(char* p0);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* _getFiberPtrId();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="_amsg_exit", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int p0);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
     public static extern void __security_init_cookie();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="_cexit", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern void _cexit();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="terminate", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern void terminate();
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="__FrameUnwindFilter", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="_encode_pointer", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* _encode_pointer(void* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="_decode_pointer", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* _decode_pointer(void* p0);
-    [DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
+    [DllImport("msvcrt.dll", EntryPoint="_encoded_null", SetLastError=true, CallingConvention=CallingConvention.Cdecl)] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* _encoded_null();
 
     /// <summary>
@@ -113,7 +123,7 @@ internal partial class Module1
     internal static unsafe void CloseAutoHandle(SimpleAutoHANDLE* p)
     {   UInt64 s=(UInt64)(*(long*)p);
         if (s != 0ul)
-        {   Library.CloseHandle(s);
+        {   Library.CloseHandle((void*)s);
         }
     }
 
@@ -467,5 +477,150 @@ internal partial class Module1
     {   IntPtr intPtr=new IntPtr(*(long*)p);
         GCHandle gCHandle=(GCHandle)intPtr;
         return (String)gCHandle.Target;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ShouldElevate()
+    {   return !new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+    }
+
+    /// <summary>
+    /// Asks the COM elevation moniker for the settings worker and keeps it in ElevatedWorker.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool Elevate()
+    {   tagBIND_OPTS o=new tagBIND_OPTS();
+        o.cbStruct=(UInt32)sizeof(tagBIND_OPTS);
+        Guid iid=SettingsWorkerLib.SettingsWorkerIds.IID_ISettingsWorker;
+        fixed (char* n="Elevation:Administrator!new:"+SettingsWorkerLib.SettingsWorkerIds.CLSID_SettingsWorker)
+        fixed (SettingsWorkerHandle* w=&ElevatedWorker)
+        {   return CoGetObject(n, &o, (_GUID*)&iid, (void**)DetachSettingsWorker(w)) >= 0;
+        }
+    }
+
+    /// <summary>
+    /// Throws a COMException whose HRESULT is 0x80040200 + code, the inverse of HresultToErrorCode.
+    /// </summary>
+    internal static void RaiseErrorCode(uint code)
+    {   throw new COMException(null, unchecked((int)(0x80040200u+code)));
+    }
+
+    internal static void RaiseError(uint code)
+    {   RaiseErrorCode(code);
+    }
+
+    internal static unsafe void AddRefInterface(SettingsWorkerHandle* p)
+    {   if (p->pInterface != null)
+        {   Marshal.AddRef((IntPtr)p->pInterface);
+        }
+    }
+
+    internal static unsafe void ReleaseInterface(SettingsWorkerHandle* p)
+    {   if (p->pInterface != null)
+        {   Marshal.Release((IntPtr)p->pInterface);
+        }
+    }
+
+    internal static unsafe BstrHandle.Data_t* InitBstrData(BstrHandle.Data_t* p, char* s)
+    {   p->wstr=SysAllocString(s);
+        p->str=null;
+        p->refCount=1;
+        return p;
+    }
+
+    internal static unsafe void ClearBstrData(BstrHandle.Data_t* p)
+    {   SysFreeString(p->wstr);
+        p->wstr=null;
+        delete((void*)p->str);
+        p->str=null;
+    }
+
+    internal static unsafe void ReleaseBstrReference(UInt64 s)
+    {   BstrHandle.Data_t* p=(BstrHandle.Data_t*)s;
+        if (Interlocked.Decrement(ref p->refCount) == 0)
+        {   ReleaseBstrData(p, 1u);
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsDefaultDomain()
+    {   return AppDomain.CurrentDomain.IsDefaultAppDomain();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool IsNativeInitialized()
+    {   return __native_dllmain_reason != uint.MaxValue;
+    }
+
+    /// <summary>
+    /// Runs the app-domain exit list, last registered first, and empties it.
+    /// </summary>
+    internal static unsafe void _app_exit_callback()
+    {   delegate*<void>* b=__onexitbegin_app_domain;
+        delegate*<void>* e=__onexitend_app_domain;
+        __onexitbegin_app_domain=null;
+        __onexitend_app_domain=null;
+        __exit_list_size_app_domain=0ul;
+        while (b != null && --e >= b)
+        {   if (*e != null)
+            {   (*e)();
+            }
+        }
+    }
+
+    internal static void _exit_callback()
+    {   _app_exit_callback();
+    }
+
+    internal static void FinalizeModuleUnload()
+    {   AppDomain.CurrentDomain.DomainUnload -= OnAppDomainUnload;
+        ResetExitEnabled();
+        ResetExitGuard();
+        ClearShutdownPending();
+        ResetCurrentProgressState();
+        ResetExitProgressState();
+        ResetShutdownProgressState();
+        ResetWorkerProgressState();
+        ManagedModuleLoaded=false;
+    }
+
+    internal static unsafe void InitializeModule(LanguageSupport* p)
+    {   AppDomain.CurrentDomain.DomainUnload += OnAppDomainUnload;
+        ExitHookRegistered=1;
+        ManagedModuleLoaded=true;
+    }
+
+    internal static void ReportManagedError(String message, Exception innerException)
+    {   throw new InvalidOperationException(message, innerException);
+    }
+
+    /// <summary>
+    /// Throws both exceptions together; either may be null.
+    /// </summary>
+    internal static void ChainExceptions(Exception innerException, Exception nestedException)
+    {   throw new AggregateException(Array.FindAll(new Exception[] { innerException, nestedException }, e => e != null));
+    }
+
+    /// <summary>
+    /// Hands GuiCallbackFunc to vtapip.dll with a GCHandle of p as its context, for the operation
+    /// started next. The caller frees the returned handle once that operation has ended; the
+    /// delegate stays alive in BioFrame.mpCallbackHolder.
+    /// </summary>
+    internal static unsafe GCHandle RegisterGuiCallback(Parameters p)
+    {   GuiCallbackDelegate d=(GuiCallbackDelegate)(BioFrame.mpCallbackHolder ??= new GuiCallbackDelegate(GuiCallbackFunc));
+        GCHandle h=GCHandle.Alloc(p);
+        _t_property t=new _t_property();
+        t.type=_t_property.PROPERTY_CALLBACK;
+        t.data=(void*)Marshal.GetFunctionPointerForDelegate(d);
+        t.context=(void*)GCHandle.ToIntPtr(h);
+        uint r;
+        fixed (char* n="GuiCallback")
+        {   r=Library.VTSetProperty(n, &t);
+        }
+        if (r != 0u)
+        {   h.Free();
+            RaiseErrorCode(r);
+        }
+        return h;
     }
 }

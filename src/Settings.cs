@@ -22,6 +22,15 @@ namespace SynoLio
 			}
 		}
 
+		private void ReleaseWorker()
+		{
+			if (this.mpWorker != IntPtr.Zero)
+			{
+				Marshal.Release(this.mpWorker);
+				this.mpWorker = IntPtr.Zero;
+			}
+		}
+
 		public void Dispose()
 		{
 			Dispose(true);

@@ -78,6 +78,71 @@ namespace SynoLio
         }
 
 
+        /// <summary>
+        /// Starts the tutorial unless it runs already, and returns once its thread holds the native
+        /// handle or has failed to get one; errors are kept in mpLastTutorError.
+        /// </summary>
+        void Start()
+        {
+            if (mTutorHandle != 0)
+            {
+                return;
+            }
+            Parameters parameters = new Parameters();
+            parameters._dispatch = Dispatcher.CurrentDispatcher;
+            parameters._delegate = new GuiEventDelegate(raise_OnTutorGuiEvent);
+            parameters._object = this;
+            mpLastTutorError = null;
+            GCHandle gch;
+            try
+            {
+                gch = Module1.RegisterGuiCallback(parameters);
+            }
+            catch (Exception e)
+            {
+                mpLastTutorError = e;
+                return;
+            }
+            mThread = new Thread(() => RunTutorial(parameters, gch));
+            mThread.Start();
+            mStartSyncEvent.WaitOne();
+        }
+
+        unsafe void RunTutorial(Parameters parameters, GCHandle gch)
+        {
+            bool started = false;
+            try
+            {
+                uint TutorHandle = 0;
+                uint r = Library.VTLoStartTutorial(0, &TutorHandle);
+                if (r != 0)
+                {
+                    Module1.RaiseErrorCode(r);
+                }
+                parameters.mOperationHandle = (void*)TutorHandle;
+                mTutorHandle = TutorHandle;
+                started = true;
+                mStartSyncEvent.Set();
+                r = Library.VTLoTutorialWait(TutorHandle, 1);
+                if (r != 0)
+                {
+                    Module1.RaiseErrorCode(r);
+                }
+            }
+            catch (Exception e)
+            {
+                mpLastTutorError = e;
+            }
+            finally
+            {
+                if (!started)
+                {
+                    mStartSyncEvent.Set();
+                }
+                gch.Free();
+            }
+        }
+
         void DestroyUnmanaged()
         {
             Terminate();
@@ -96,7 +161,7 @@ namespace SynoLio
                 parameters._delegate = null;
                 parameters._object = this;
 
-                parameters.mOperationHandle = mTutorHandle;
+                parameters.mOperationHandle = (void*)mTutorHandle;
                 mStopThread = new Thread(new ParameterizedThreadStart(Tutorial.StopRunning));
                 mStopThread.Start(parameters);
             }

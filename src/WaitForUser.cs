@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Runtime.InteropServices;
+using System.Windows.Threading;
 
 namespace SynoLio        
 {
@@ -81,6 +82,75 @@ namespace SynoLio
 	    void DestroyUnmanaged()
         {
             Terminate();
+        }
+
+        /// <summary>
+        /// Starts identification unless it runs already; a failure to start is kept in
+        /// mpLastVerifyError.
+        /// </summary>
+        unsafe void Start()
+        {
+            if (mAuthHandle != null)
+            {
+                return;
+            }
+            Parameters parameters = new Parameters();
+            parameters._dispatch = Dispatcher.CurrentDispatcher;
+            parameters._delegate = new GuiEventDelegate(raise_OnGuiEvent);
+            parameters._delegateUser = new UserReadyDelegate(raise_OnUserVerified);
+            parameters._object = this;
+            mpLastVerifyError = null;
+            try
+            {
+                GCHandle gch = Module1.RegisterGuiCallback(parameters);
+                void* AuthHandle = null;
+                uint r = Library.VTStartAuthentication(null, 0, &AuthHandle);
+                if (r != 0)
+                {
+                    gch.Free();
+                    Module1.RaiseErrorCode(r);
+                }
+                parameters.mOperationHandle = AuthHandle;
+                mThread = new Thread(() => VerifyLoop(parameters, gch));
+                mThread.Start();
+                mAuthHandle = AuthHandle;
+            }
+            catch (Exception e)
+            {
+                mpLastVerifyError = e;
+            }
+        }
+
+        /// <summary>
+        /// Raises OnUserVerified through the dispatcher for each identified user until the native
+        /// wait fails or is stopped; that error is kept in mpLastVerifyError.
+        /// </summary>
+        unsafe void VerifyLoop(Parameters parameters, GCHandle gch)
+        {
+            try
+            {
+                while (true)
+                {
+                    _t_userId userId = new _t_userId();
+                    uint dwHandle = 0;
+                    uint r = Library.VTAuthenticationWait(parameters.mOperationHandle, &userId, &dwHandle);
+                    if (r != 0)
+                    {
+                        Module1.RaiseErrorCode(r);
+                    }
+                    Library.VTCloseHandle(dwHandle);
+                    QlClr.UserId identity = new QlClr.UserId(new string(userId.userName), new string(userId.domainName));
+                    parameters._dispatch.BeginInvoke(DispatcherPriority.Normal, parameters._delegateUser, new User(identity.Verify()));
+                }
+            }
+            catch (Exception e)
+            {
+                mpLastVerifyError = e;
+            }
+            finally
+            {
+                gch.Free();
+            }
         }
 
         /// <summary>
