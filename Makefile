@@ -4,7 +4,7 @@ TESTS := tests/SynoLio.Tests/bin/Debug/net48
 NATIVE := $(CURDIR)/build/native
 export LD_LIBRARY_PATH := $(NATIVE)
 
-.PHONY: build native test
+.PHONY: build native test example
 
 build: native
 	dotnet build tests/SynoLio.Tests -nologo
@@ -19,3 +19,7 @@ $(NATIVE)/%.so:
 
 test: build
 	cd $(TESTS) && mono $(XUNIT) SynoLio.Tests.dll -noshadow
+
+example: native
+	dotnet build example -nologo
+	mono example/bin/Debug/net48/Example.exe
