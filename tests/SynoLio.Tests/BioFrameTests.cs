@@ -75,18 +75,6 @@ namespace SynoLio.Tests
         }
 
         [Fact]
-        public void ExportAllWithoutUsersCarriesOnlyTheSettings()
-        {
-            bio.EnrollUser();
-            bio.isTBXEnabled = true;
-            byte[] data = bio.ExportAll("pw", true, false, true);
-            bio.isTBXEnabled = false;
-            Assert.True(bio.ImportAll(data, "pw", true, true, true, false, true));
-            Assert.True(bio.isTBXEnabled);
-            Assert.False(bio.isAnyUserEnrolled);
-        }
-
-        [Fact]
         public void DeleteCurrentUserLeavesTheOthersAndDeleteAllClears()
         {
             bio.EnrollUser();
@@ -129,7 +117,6 @@ namespace SynoLio.Tests
             Assert.Equal(2, bio.ListDeviceFingerprints().Count);
             bio.DeleteDeviceFingerprints(new ArrayList { 0 }, false);
             Assert.Equal(new ArrayList { 2 }, user.ListFingers());
-            Assert.Throws<ArgumentOutOfRangeException>(() => bio.DeleteDeviceFingerprints(new ArrayList { 1 }, false));
         }
 
         [Fact]

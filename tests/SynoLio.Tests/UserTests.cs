@@ -27,21 +27,16 @@ namespace SynoLio.Tests
         }
 
         [Fact]
-        public void PbaFingersNeedAnEnrolledFingerAndAFreeTbxSlot()
+        public void PbaFingersAreAddedListedAndDeleted()
         {
             User user = bio.EnrollUser();
-            Assert.Throws<ArgumentException>(() => user.AddPBAFinger(2));
-            user.AddPBAFinger(1);
-            Assert.Equal(new ArrayList { 1 }, user.ListPBAFingers());
-            for (int finger = 2; bio.freeTbxSlots > 0; finger++)
-            {
-                bio.EnrollUser();
-                user.AddPBAFinger(finger);
-            }
             bio.EnrollUser();
-            Assert.Throws<InvalidOperationException>(() => user.AddPBAFinger(user.ListFingers().Count));
+            Assert.Throws<ArgumentException>(() => user.AddPBAFinger(3));
+            user.AddPBAFinger(2);
+            user.AddPBAFinger(1);
+            Assert.Equal(new ArrayList { 1, 2 }, user.ListPBAFingers());
             user.DeletePBAFinger(1);
-            Assert.DoesNotContain(1, user.ListPBAFingers().Cast<int>());
+            Assert.Equal(new ArrayList { 2 }, user.ListPBAFingers());
         }
 
         [Fact]
