@@ -23,7 +23,8 @@ namespace QlClr.Otp
 
     /// <summary>
     /// ANY in a field matches every value. Every module of this device works and none is
-    /// overridden, so the two flags select nothing here.
+    /// overridden, so the two flags (include modules that do not work, include overridden ones)
+    /// select nothing here.
     /// </summary>
     public class ModuleFilter
     {
@@ -31,14 +32,10 @@ namespace QlClr.Otp
         {
             Type = type;
             StorageType = storageType;
-            IncludeNotWorking = includeNotWorking;
-            IncludeOverridden = includeOverridden;
         }
 
         public ModuleType Type { get; }
         public ModuleStorageType StorageType { get; }
-        public bool IncludeNotWorking { get; }
-        public bool IncludeOverridden { get; }
 
         internal bool Matches(Module module)
         {
@@ -51,19 +48,17 @@ namespace QlClr.Otp
     {
         static readonly Module[] All =
         {
-            new Module("RSA SecurID", ModuleType.RsaSecurid, ModuleStorageType.Software),
-            new Module("OATH", ModuleType.Oath, ModuleStorageType.Hardware),
-            new Module("VIP", ModuleType.Vip, ModuleStorageType.Software),
+            new Module(ModuleType.RsaSecurid, ModuleStorageType.Software),
+            new Module(ModuleType.Oath, ModuleStorageType.Hardware),
+            new Module(ModuleType.Vip, ModuleStorageType.Software),
         };
 
-        Module(string name, ModuleType type, ModuleStorageType storageType)
+        Module(ModuleType type, ModuleStorageType storageType)
         {
-            Name = name;
             Type = type;
             StorageType = storageType;
         }
 
-        public string Name { get; }
         public ModuleType Type { get; }
         public ModuleStorageType StorageType { get; }
 

@@ -84,7 +84,7 @@ namespace SynoLio.Tests
             Assert.Equal(ErrorCode(14), Assert.Throws<COMException>(() => user.OtpImportToken(oath, "x", seedOnly)).ErrorCode);
 
             Module other = (Module)Activator.CreateInstance(typeof(Module), BindingFlags.NonPublic | BindingFlags.Instance, null,
-                new object[] { "other", (ModuleType)4, ModuleStorageType.Software }, null);
+                new object[] { (ModuleType)4, ModuleStorageType.Software }, null);
             Assert.Equal(ErrorCode(19), Assert.Throws<COMException>(() => user.OtpImportToken(other, "x", new ArrayList())).ErrorCode);
             Assert.Empty(user.OtpListTokens(null));
         }
