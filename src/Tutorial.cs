@@ -68,9 +68,6 @@ namespace SynoLio
             GCHandle gch = GCHandle.Alloc(parameters);
 
             Tutorial pThis = (Tutorial)parameters._object;
-            // The handle is zeroed before the native stop so a concurrent Stop call does not start
-            // a second stop thread.
-            pThis.mTutorHandle = 0;
             Library.VTLoStopTutorial((uint)parameters.mOperationHandle);
             pThis.mThread.Join();
             mStopThread = null;
@@ -162,6 +159,9 @@ namespace SynoLio
                 parameters._object = this;
 
                 parameters.mOperationHandle = (void*)mTutorHandle;
+                // The handle is zeroed before the stop thread starts so a second Stop call does not
+                // start a second stop thread.
+                mTutorHandle = 0;
                 mStopThread = new Thread(new ParameterizedThreadStart(Tutorial.StopRunning));
                 mStopThread.Start(parameters);
             }
@@ -169,11 +169,8 @@ namespace SynoLio
 
         void Terminate()
         {
+            // mThread is kept: the stop thread joins it.
             Stop();
-            if (mThread != null)
-            {
-                mThread = null;
-            }
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p_D)

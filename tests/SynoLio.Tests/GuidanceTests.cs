@@ -88,6 +88,22 @@ namespace SynoLio.Tests
         }
 
         [Fact]
+        public void DisposingARunningTutorialStopsItsMessages()
+        {
+            int count = 0;
+            using (Tutorial tutorial = new Tutorial())
+            {
+                tutorial.OnTutorGuiEvent += data => count++;
+                Pump(() => count >= 2);
+            }
+            Thread.Sleep(300);
+            Pump(() => false, 100);
+            int stopped = count;
+            Pump(() => false, 1000);
+            Assert.Equal(stopped, count);
+        }
+
+        [Fact]
         public void CancelRequestEndsTheNativeOperation()
         {
             GuiEventDelegate handler = data => data.SetCancelRequest();
