@@ -179,6 +179,7 @@ namespace SynoLio
             {
                 // Free your managed resources here
                 Terminate();
+                mStartSyncEvent.Close();
             }
             else
             {

@@ -68,16 +68,19 @@ namespace SynoLio.Tests
         {
             List<uint> messages = new List<uint>();
             List<object> percentages = new List<object>();
+            List<object> images = new List<object>();
             GuiEventDelegate handler = data =>
             {
                 messages.Add(data.mdwMessage);
                 percentages.Add(data.GetCallbackData(CallbackDataType.CDT_PERCENTAGE));
+                images.Add(data.GetCallbackData(CallbackDataType.CDT_IMAGE));
             };
             Tutorial tutorial = new Tutorial();
             tutorial.OnTutorGuiEvent += handler;
             Pump(() => messages.Contains((uint)CallbackType.VTLO_GUIMSG_TUTOR_MATCH));
             tutorial.OnTutorGuiEvent -= handler;
             Assert.Equal(new object[] { null, 25u, 50u, 75u, 100u, 100u }, percentages.Take(6));
+            Assert.All(images, Assert.Null);
 
             Thread.Sleep(300);
             Pump(() => false, 100);

@@ -60,8 +60,8 @@ namespace SynoLio.Tests
             };
             ArrayList oathInfo = new ArrayList
             {
-                new OtpImportData((uint)VTOtpImportInfoType.IMPORT_INFO_HOTP_ALGO, "oath seed"),
-                new OtpImportData((uint)VTOtpImportInfoType.IMPORT_INFO_HOTP_COUNTER, BitConverter.GetBytes(7ul)),
+                new OtpImportData((uint)OtpImportInfoType.VTOTP_IMP_OATH_SEED, "oath seed"),
+                new OtpImportData((uint)OtpImportInfoType.VTOTP_IMP_OATH_SEQUENCE, BitConverter.GetBytes(7ul)),
             };
             Assert.Equal("client key", user.OtpImportToken(modules[0], "rsa", rsaInfo).Secret);
             Token oath = user.OtpImportToken(modules[1], "oath", oathInfo);
