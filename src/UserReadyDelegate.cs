@@ -5,5 +5,5 @@ namespace SynoLio
 	/// <summary>
 	/// Invoked once the user is ready; the argument is that user.
 	/// </summary>
-	public delegate void UserReadyDelegate(User p0);
+	public delegate void UserReadyDelegate(User pUser);
 }

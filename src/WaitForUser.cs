@@ -180,9 +180,9 @@ namespace SynoLio
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool p_D)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (p_D)
+            if (disposing)
             {
                 // Free your managed resources here
                 Terminate();
