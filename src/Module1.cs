@@ -128,37 +128,35 @@ internal partial class Module1
     }
 
     internal static unsafe int GuiCallbackFunc(void* pContext, UInt32 dwMessage)
-    {   IntPtr gf=new IntPtr(pContext);
-        GCHandle gg=GCHandle.FromIntPtr(gf);
-        Parameters p=(Parameters)gg.Target;
-        CallbackData t=null;
-        DispatcherOperation w=null;
-        Int32 x=0;
-        using (msclr.@lock q=new msclr.@lock(p))
+    {   Parameters p=(Parameters)GCHandle.FromIntPtr(new IntPtr(pContext)).Target;
+        CallbackData callbackData=null;
+        DispatcherOperation operation=null;
+        Int32 elapsed=0;
+        using (new msclr.@lock(p))
         {   if (p.mbCancelReq)
             {   p.mbCancelReq = false;
                 return 0;
             }
-            // If CallbackData construction or storing fails, t stays null, and the interface
-            // delegate is invoked with a null argument.
+            // If CallbackData construction fails, callbackData stays null, and the interface
+            // delegate is invoked with a null argument; if storing fails, it carries no data.
             try
-            {   t=new CallbackData(dwMessage, p);
-                t.StoreCallbackData(); // Store Callback Data
+            {   callbackData=new CallbackData(dwMessage, p);
+                callbackData.StoreCallbackData(); // Store Callback Data
             }
             catch (Exception)
             {   // Ignore any exceptions that occur here; we'll just have to work without
             }
             // The throttle keeps progress messages at least 600 ms apart. Masking with
-            // Int32.MaxValue keeps tick values non-negative. If the tick count wraps, x goes
+            // Int32.MaxValue keeps tick values non-negative. If the tick count wraps, elapsed goes
             // negative, the uint cast makes it huge, and no sleep happens. Example: last feedback
-            // 10000, now 10250, so x = 250 and the thread sleeps 350 ms.
+            // 10000, now 10250, so elapsed = 250 and the thread sleeps 350 ms.
             if ((dwMessage != 1000u)&&(p.mnLastFeedback != 0))
-            {   x = ((Environment.TickCount & Int32.MaxValue) - p.mnLastFeedback);
-                if ((uint)x <= 599u)
-                {   Thread.Sleep((600 - x));
+            {   elapsed = ((Environment.TickCount & Int32.MaxValue) - p.mnLastFeedback);
+                if ((uint)elapsed <= 599u)
+                {   Thread.Sleep((600 - elapsed));
                 }
             }
-            w = p._dispatch.BeginInvoke(DispatcherPriority.Normal, p._delegate, (object)t);
+            operation = p._dispatch.BeginInvoke(DispatcherPriority.Normal, p._delegate, callbackData);
             // Message 32 returns early when no message has been recorded yet. That skips both the
             // feedback timestamp and the mdwLastMsg update, so mdwLastMsg stays 0. The dispatch
             // has already been queued by then.
@@ -177,7 +175,7 @@ internal partial class Module1
             // and the lock on p is still held while it waits. The dispatched delegate must
             // therefore never lock p, or both threads deadlock.
             if (dwMessage == 1004u)
-            {   w.Wait();
+            {   operation.Wait();
             }
         }
         return 1;
@@ -203,21 +201,20 @@ internal partial class Module1
     /// RaiseErrorCode returns.
     /// </summary>
     internal static object FindInfo(ArrayList info, VTOtpImportInfoType type)
-    {   IEnumerator u=null;
-        OtpImportData w=null;
-        u=info.GetEnumerator();
+    {   IEnumerator enumerator=info.GetEnumerator();
+        OtpImportData entry=null;
         try
-        {   while (u.MoveNext())
-            {   w=(OtpImportData)u.Current;
-                if (w.mType==type)
-                {   return w.mValue;
+        {   while (enumerator.MoveNext())
+            {   entry=(OtpImportData)enumerator.Current;
+                if (entry.mType==type)
+                {   return entry.mValue;
                 }
             }
         }
         finally
-        {   IDisposable d=u as IDisposable;
-            if (d != null)
-            {   d.Dispose();
+        {   IDisposable disposable=enumerator as IDisposable;
+            if (disposable != null)
+            {   disposable.Dispose();
             }
         }
         RaiseErrorCode(14u);
@@ -234,27 +231,27 @@ internal partial class Module1
     /// pointer.
     /// </summary>
     internal static unsafe BstrHandle* CreateBstr(BstrHandle* p, char* s)
-    {   BstrHandle.Data_t* t;
-        BstrHandle.Data_t* a=(BstrHandle.Data_t*)AllocateMemory(24ul);
+    {   BstrHandle.Data_t* data;
+        BstrHandle.Data_t* block=(BstrHandle.Data_t*)AllocateMemory(24ul);
         bool done=false;
         try
-        {   if (a != null)
-            {   t=InitBstrData(a, s); // Initialize data...
+        {   if (block != null)
+            {   data=InitBstrData(block, s); // Initialize data...
             }
             else
-            {   t=null;
+            {   data=null;
             }
             done=true;
         }
         finally
         {   if (!done)
-            {   delete((void*)a);
+            {   delete((void*)block);
             }
         }
-        *(BstrHandle.Data_t**)p=t;
-        // t is stored into the handle before this check, so the handle is null whenever the error
-        // is raised.
-        if (t==null)
+        *(BstrHandle.Data_t**)p=data;
+        // data is stored into the handle before this check, so the handle is null whenever the
+        // error is raised.
+        if (data==null)
         {   _com_issue_error((-2147024882));
         }
         return p;
@@ -275,17 +272,17 @@ internal partial class Module1
     }
 
     internal static UInt16 HresultToErrorCode(int hr)
-    {   int p=0;
+    {   int code=0;
         // Maps HRESULTs 0x80040200 through 0x8004FFFF to codes 0 through 65023. Everything else
         // becomes 0. Example: 0x80040201 gives 1. A mapped 0 therefore cannot be told apart from
         // an out-of-range value.
         if (((UInt32)(hr+2147220992)<=65023u))
-        {   p=(UInt16)(hr+2147220992);
+        {   code=(UInt16)(hr+2147220992);
         }
         else
-        {   p=0;
+        {   code=0;
         }
-        return (UInt16)p;
+        return (UInt16)code;
     }
 
     internal static unsafe void* ReleaseBstrData(BstrHandle.Data_t* p, UInt32 s)
