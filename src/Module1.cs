@@ -150,31 +150,32 @@ internal partial class Module1
             // Int32.MaxValue keeps tick values non-negative. If the tick count wraps, elapsed goes
             // negative, the uint cast makes it huge, and no sleep happens. Example: last feedback
             // 10000, now 10250, so elapsed = 250 and the thread sleeps 350 ms.
-            if ((dwMessage != 1000u)&&(p.mnLastFeedback != 0))
+            if ((dwMessage != (uint)CallbackType.VTLO_GUIMSG_IDLE)&&(p.mnLastFeedback != 0))
             {   elapsed = ((Environment.TickCount & Int32.MaxValue) - p.mnLastFeedback);
                 if ((uint)elapsed <= 599u)
                 {   Thread.Sleep((600 - elapsed));
                 }
             }
             operation = p._dispatch.BeginInvoke(DispatcherPriority.Normal, p._delegate, callbackData);
-            // Message 32 returns early when no message has been recorded yet. That skips both the
-            // feedback timestamp and the mdwLastMsg update, so mdwLastMsg stays 0. The dispatch
-            // has already been queued by then.
-            if (dwMessage == 32u)
+            // VTLO_GUIMSG_PROCESSING_IMAGE returns early when no message has been recorded yet.
+            // That skips both the feedback timestamp and the mdwLastMsg update, so mdwLastMsg stays 0.
+            // The dispatch has already been queued by then.
+            if (dwMessage == (uint)CallbackType.VTLO_GUIMSG_PROCESSING_IMAGE)
             {   if (p.mdwLastMsg == 0u)
                 {   return 1;
                 }
                 p.mnLastFeedback = (Environment.TickCount & Int32.MaxValue);
             }
-            else if (dwMessage != 1000u && dwMessage != 1105u && dwMessage != 21u
-                     && dwMessage != 22u && dwMessage != 1100u && dwMessage != 1101u)
+            else if (dwMessage != (uint)CallbackType.VTLO_GUIMSG_IDLE && dwMessage != (uint)CallbackType.VTLO_GUIMSG_IMAGE_DATA
+                     && dwMessage != (uint)CallbackType.VTLO_GUIMSG_VERIFY_START && dwMessage != (uint)CallbackType.VTLO_GUIMSG_ENROLL_START
+                     && dwMessage != (uint)CallbackType.VTLO_GUIMSG_TUTOR_START && dwMessage != (uint)CallbackType.VTLO_GUIMSG_TUTOR_STEP)
             {   p.mnLastFeedback = (Environment.TickCount & Int32.MaxValue);
             }
             p.mdwLastMsg = dwMessage;
-            // Message 1004 blocks the engine thread until the interface has handled the callback,
-            // and the lock on p is still held while it waits. The dispatched delegate must
-            // therefore never lock p, or both threads deadlock.
-            if (dwMessage == 1004u)
+            // VTLO_GUIMSG_FINGER_ALREADY_EXISTS blocks the engine thread until the interface has
+            // handled the callback, and the lock on p is still held while it waits. The dispatched
+            // delegate must therefore never lock p, or both threads deadlock.
+            if (dwMessage == (uint)CallbackType.VTLO_GUIMSG_FINGER_ALREADY_EXISTS)
             {   operation.Wait();
             }
         }
@@ -326,7 +327,7 @@ internal partial class Module1
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeExitPending()
-    {   if ((IsDefaultDomain() && !ExitCallbackRegistered)||(IsNativeInitialized() && !ManagedModuleLoaded && (int)__native_startup_state == 0))
+    {   if ((IsDefaultDomain() && !ExitCallbackRegistered)||(IsNativeInitialized() && !ManagedModuleLoaded && __native_startup_state == __enative_startup_state.__uninitialized))
         {   return true;
         }
         else
@@ -347,19 +348,19 @@ internal partial class Module1
     }
 
     internal static void ResetCurrentProgressState()
-    {   CurrentProgressState=(Progress.State)0;
+    {   CurrentProgressState=Progress.State.Uninitialized;
     }
 
     internal static void ResetExitProgressState()
-    {   ExitProgressState=(Progress.State)0;
+    {   ExitProgressState=Progress.State.Uninitialized;
     }
 
     internal static void ResetShutdownProgressState()
-    {   ShutdownProgressState=(Progress.State)0;
+    {   ShutdownProgressState=Progress.State.Uninitialized;
     }
 
     internal static void ResetWorkerProgressState()
-    {   WorkerProgressState=(Progress.State)0;
+    {   WorkerProgressState=Progress.State.Uninitialized;
     }
 
     internal static void InvokeAppExitCallback()
@@ -371,7 +372,7 @@ internal partial class Module1
         ExitCallbackRegistered=false;
         if (CrtInitialized)
         {   _cexit();
-            __native_startup_state=(__enative_startup_state)0;
+            __native_startup_state=__enative_startup_state.__uninitialized;
             CrtInitialized=false;
         }
         // Cleared last so that code running during the steps above still sees the module as

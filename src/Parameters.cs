@@ -13,7 +13,7 @@ namespace SynoLio
 			this.mOperationHandle = null;
 			this.mbCancelReq = false;
 			this.mnLastFeedback = 0;
-			this.mdwLastMsg = 268435455U;
+			this.mdwLastMsg = (uint)CallbackType.VTLO_GUIMSG_INVALID;
 		}
 
 		public unsafe void* mOperationHandle;

@@ -133,9 +133,9 @@ namespace SynoLio
 		{
 			if ((object)filter == null)
 			{
-				// A null filter is replaced with one built from 255 for both type fields and true
+				// A null filter is replaced with one built from ANY for both type fields and true
 				// for both flags.
-				filter = new QlClr.Otp.ModuleFilter((QlClr.Otp.ModuleType)255, (QlClr.Otp.ModuleStorageType)255, true, true);
+				filter = new QlClr.Otp.ModuleFilter(QlClr.Otp.ModuleType.ANY, QlClr.Otp.ModuleStorageType.ANY, true, true);
 			}
 			return QlClr.Otp.Token.FilterTokens(this.mUser.OtpTokens, filter);
 		}
