@@ -116,7 +116,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void DeleteTData(_t_data* pData)
     {   if (pData != null)
-        {   delete((void*)pData);
+        {   delete(pData);
         }
     }
 
@@ -246,7 +246,7 @@ internal partial class Module1
         }
         finally
         {   if (!done)
-            {   delete((void*)block);
+            {   delete(block);
             }
         }
         *(BstrHandle.Data_t**)p=data;
@@ -291,9 +291,9 @@ internal partial class Module1
         // Bit 1 of s requests that the block itself be deleted as well as cleared. The returned
         // pointer is dangling in that case.
         if ((s & 1u) != 0u)
-        {   delete((void*)p);
+        {   delete(p);
         }
-        return (void*)p;
+        return p;
     }
 
     internal static unsafe SettingsWorkerHandle* AttachSettingsWorker(SettingsWorkerHandle* p, SettingsWorkerLib.ISettingsWorker* pInterface)
@@ -321,7 +321,7 @@ internal partial class Module1
     }
 
     internal static unsafe int KeepCookieAlive(void* cookie)
-    {   GC.KeepAlive((object)int.MaxValue);
+    {   GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -448,7 +448,7 @@ internal partial class Module1
         {   if (flag)
             {   ReleaseFailedLoad(p, null);
             }
-            ReportManagedError(GetErrorMessage((ErrorMessageHandle*)p), (Exception)null);
+            ReportManagedError(GetErrorMessage((ErrorMessageHandle*)p), null);
         }
     }
 
@@ -529,7 +529,7 @@ internal partial class Module1
     internal static unsafe void ClearBstrData(BstrHandle.Data_t* p)
     {   SysFreeString(p->wstr);
         p->wstr=null;
-        delete((void*)p->str);
+        delete(p->str);
         p->str=null;
     }
 

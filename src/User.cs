@@ -131,7 +131,7 @@ namespace SynoLio
 
 		public System.Collections.Generic.List<QlClr.Otp.Token> OtpListTokens(QlClr.Otp.ModuleFilter filter)
 		{
-			if ((object)filter == null)
+			if (filter == null)
 			{
 				// A null filter is replaced with one built from ANY for both type fields and true
 				// for both flags.
