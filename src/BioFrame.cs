@@ -94,7 +94,7 @@ namespace SynoLio
         {
  	        // With bCheckElevated set, returns false without deleting anything when elevation is
  	        // needed and Elevate fails.
- 	        if (bCheckElevated && Module1.ShouldElevate() && !Module1.Elevate())
+ 	        if (bCheckElevated && ModuleGlobals.ShouldElevate() && !ModuleGlobals.Elevate())
     	        return false;
             return mBioFrame.DeleteAllUsers();
         }
@@ -107,7 +107,7 @@ namespace SynoLio
         {
 	        // When elevation is refused the caller gets a zero-length array, not null, so check
 	        // Length rather than null.
-	        if (bCheckElevated && Module1.ShouldElevate() && !Module1.Elevate())
+	        if (bCheckElevated && ModuleGlobals.ShouldElevate() && !ModuleGlobals.Elevate())
 		        return new byte[0]; // empty
 
             return mBioFrame.ExportAll(password, bSettings, bUsers);
@@ -131,7 +131,7 @@ namespace SynoLio
         {
 	        // Returns false before importing when elevation is needed and refused; nothing is
 	        // changed on the device then.
-	        if (bCheckElevated && Module1.ShouldElevate() && !Module1.Elevate())
+	        if (bCheckElevated && ModuleGlobals.ShouldElevate() && !ModuleGlobals.Elevate())
 		        return false;
 
 		    return mBioFrame.ImportAll(pData, password, bSettings, bUsers, bClearFirst, bKeepOld);
@@ -187,9 +187,9 @@ namespace SynoLio
         	    // Each hit also moves mCachedTime forward, so repeated reads within 5000 ms of
         	    // each other keep the cached value alive. The sum is unsigned and wraps, as
         	    // GetTickCount does after about 49.7 days.
-        	    if (mCacheStatus && (mCachedTime + 5000) > Module1.GetTickCount())
+        	    if (mCacheStatus && (mCachedTime + 5000) > ModuleGlobals.GetTickCount())
         	    {
-        		    mCachedTime = Module1.GetTickCount();
+        		    mCachedTime = ModuleGlobals.GetTickCount();
         		    return mCachedPBAEnabled;
         	    }
 
@@ -239,9 +239,9 @@ namespace SynoLio
     	    get
             {
         	    // Same sliding 5000 ms cache rule as isTBXEnabled, using mCachedPBAPresent.
-        	    if (mCacheStatus && (mCachedTime + 5000) > Module1.GetTickCount())
+        	    if (mCacheStatus && (mCachedTime + 5000) > ModuleGlobals.GetTickCount())
         	    {
-        		    mCachedTime = Module1.GetTickCount();
+        		    mCachedTime = ModuleGlobals.GetTickCount();
         		    return mCachedPBAPresent;
         	    }
 

@@ -1,7 +1,7 @@
 using System;
 
-// Native types that Module1 and Library pass to vtapip.dll, Win32 and the C++ runtime. Those used
-// only through pointers are left empty.
+// Native types that ModuleGlobals and Library pass to vtapip.dll, Win32 and the C++ runtime.
+// Those used only through pointers are left empty.
 
 // vtapip.dll
 
@@ -51,7 +51,7 @@ internal enum VTOtpGenerateInfoType
 }
 
 /// <summary>
-/// The signature of Module1.GuiCallbackFunc as vtapip.dll calls it.
+/// The signature of ModuleGlobals.GuiCallbackFunc as vtapip.dll calls it.
 /// </summary>
 internal unsafe delegate int GuiCallbackDelegate(void* pContext, UInt32 dwMessage);
 

@@ -11,9 +11,9 @@ namespace SynoLio
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool AssureElevated()
 		{
-			if (Module1.ShouldElevate())
+			if (ModuleGlobals.ShouldElevate())
 			{
-				return Module1.Elevate();
+				return ModuleGlobals.Elevate();
 			}
 			return true;
 		}

@@ -93,7 +93,7 @@ namespace SynoLio
             GCHandle gch;
             try
             {
-                gch = Module1.RegisterGuiCallback(parameters);
+                gch = ModuleGlobals.RegisterGuiCallback(parameters);
             }
             catch (Exception e)
             {
@@ -114,7 +114,7 @@ namespace SynoLio
                 uint r = Library.VTLoStartTutorial(0, &TutorHandle);
                 if (r != 0)
                 {
-                    Module1.RaiseErrorCode(r);
+                    ModuleGlobals.RaiseErrorCode(r);
                 }
                 parameters.mOperationHandle = (void*)TutorHandle;
                 mTutorHandle = TutorHandle;
@@ -123,7 +123,7 @@ namespace SynoLio
                 r = Library.VTLoTutorialWait(TutorHandle, 1);
                 if (r != 0)
                 {
-                    Module1.RaiseErrorCode(r);
+                    ModuleGlobals.RaiseErrorCode(r);
                 }
             }
             catch (Exception e)

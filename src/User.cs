@@ -147,18 +147,18 @@ namespace SynoLio
 			if (module.Type == (QlClr.Otp.ModuleType)1)
 			{
 				// The PIN and seed entries act only as presence flags; their values are not read.
-				bool assignPin = Module1.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_PIN) != null;
-				string clientKey = (string)Module1.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_CLIENTKEY);
-				string nextCode = (string)Module1.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_NEXTCODE);
-				bool extractKey = Module1.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_SEED) != null;
+				bool assignPin = ModuleGlobals.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_PIN) != null;
+				string clientKey = (string)ModuleGlobals.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_CLIENTKEY);
+				string nextCode = (string)ModuleGlobals.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_NEXTCODE);
+				bool extractKey = ModuleGlobals.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_RSA_SEED) != null;
 				token = tokenCreator.ImportRsaSecurid(module, name, assignPin, clientKey, nextCode, "", extractKey);
 			}
 			else if (module.Type == (QlClr.Otp.ModuleType)2)
 			{
-				string seed = (string)Module1.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_HOTP_ALGO);
+				string seed = (string)ModuleGlobals.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_HOTP_ALGO);
 				// The counter entry must be a byte[] of at least 8 bytes, read in machine byte
 				// order. If the entry is missing, BitConverter throws.
-				ulong counter = BitConverter.ToUInt64((byte[])Module1.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_HOTP_COUNTER), 0);
+				ulong counter = BitConverter.ToUInt64((byte[])ModuleGlobals.FindInfo(info, VTOtpImportInfoType.IMPORT_INFO_HOTP_COUNTER), 0);
 				token = tokenCreator.ImportOath(module, name, seed, counter);
 			}
 			else if (module.Type == (QlClr.Otp.ModuleType)3)
@@ -168,7 +168,7 @@ namespace SynoLio
 			else
 			{
 				// Module types other than 1, 2 and 3 are reported through RaiseError with code 19.
-				Module1.RaiseError(19U);
+				ModuleGlobals.RaiseError(19U);
 			}
 			this.mUser.AddOtpToken(token);
 			return token;

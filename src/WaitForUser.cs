@@ -102,13 +102,13 @@ namespace SynoLio
             mpLastVerifyError = null;
             try
             {
-                GCHandle gch = Module1.RegisterGuiCallback(parameters);
+                GCHandle gch = ModuleGlobals.RegisterGuiCallback(parameters);
                 void* AuthHandle = null;
                 uint r = Library.VTStartAuthentication(null, 0, &AuthHandle);
                 if (r != 0)
                 {
                     gch.Free();
-                    Module1.RaiseErrorCode(r);
+                    ModuleGlobals.RaiseErrorCode(r);
                 }
                 parameters.mOperationHandle = AuthHandle;
                 mThread = new Thread(() => VerifyLoop(parameters, gch));
@@ -136,7 +136,7 @@ namespace SynoLio
                     uint r = Library.VTAuthenticationWait(parameters.mOperationHandle, &userId, &dwHandle);
                     if (r != 0)
                     {
-                        Module1.RaiseErrorCode(r);
+                        ModuleGlobals.RaiseErrorCode(r);
                     }
                     Library.VTCloseHandle(dwHandle);
                     QlClr.UserId identity = new QlClr.UserId(new string(userId.userName), new string(userId.domainName));

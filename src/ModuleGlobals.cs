@@ -11,7 +11,7 @@ using System.Threading;
 using System.Windows.Threading;
 using SynoLio;
 
-internal partial class Module1
+internal partial class ModuleGlobals
 {   [FixedAddressValueType] internal static Progress.State CurrentProgressState;
     [FixedAddressValueType] internal static bool ShutdownPending;
     [FixedAddressValueType] internal static Progress.State WorkerProgressState;
